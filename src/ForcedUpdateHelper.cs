@@ -102,9 +102,6 @@ namespace JaldeMex.SoftwareUpdate
 
                     using (var outputStream = new FileStream(history.LastSuccessfulDownloadPath + Constants.SOFTWARE_UPDATE_AUTO_UPDATE_ENCRYPTED_FILE_RIGHTS_POSTFIX, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                     {
-                        FileSecurity FSecurity = outputStream.GetAccessControl();
-                       outputStream.SetAccessControl(FSecurity);
-                                        
                         // The salt is written as plain text before the ciphertext, so whoever
                         // decrypts reads the first 32 bytes to derive the key again.
                         outputStream.Write(salt, 0, salt.Length);

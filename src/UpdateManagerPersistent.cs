@@ -798,10 +798,6 @@ namespace JaldeMex.SoftwareUpdate
 				FileStream fileSteam = new FileStream(decompressedFilePath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
 				using (fileSteam)
 				{
-					// The access control read from the stream is written back unchanged.
-					FileSecurity fileSecurity = fileSteam.GetAccessControl();
-					fileSteam.SetAccessControl(fileSecurity);
-
 					XmlSerializer x = new XmlSerializer(typeof(UpdateManagerPersistent));
 					x.Serialize(fileSteam, Instance);
 				}

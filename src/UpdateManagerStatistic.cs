@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JaldeMex.Upload;
 
 namespace JaldeMex.SoftwareUpdate {
     /// <summary>

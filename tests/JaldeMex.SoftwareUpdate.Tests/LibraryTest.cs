@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace JaldeMex.SoftwareUpdate.Tests
+{
+    /// <summary>
+    /// The library's state is static: each test starts from here and puts back the registry values, files,
+    /// folders and static state that it changed.
+    /// </summary>
+    public abstract class LibraryTest : IDisposable
+    {
+        protected const string VendorKey = @"SOFTWARE\JaldeMex";
+        private const string ServerUrlVariable = "SESU_SERVER_URL";
+
+        protected readonly string TempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sesu-test-" + Guid.NewGuid().ToString("N"))).FullName;
+        protected readonly string ConfigDir = Path.GetFullPath(ConfigFilesReader.SesuConfigDirectoryPath);
+        private readonly string dataFile = Path.Combine(UpdateManagerPersistent.XmlFileDirectory, UpdateManagerPersistent.CompressedFileName);
+        private readonly byte[] savedData;
+        private readonly bool configDirExisted;
+        private readonly string savedServerUrl = Environment.GetEnvironmentVariable(ServerUrlVariable);
+        private readonly Dictionary<RegistryHive, Dictionary<string, object>> savedSettings = new Dictionary<RegistryHive, Dictionary<string, object>>();
+
+        protected LibraryTest()
+        {
+            savedData = File.Exists(dataFile) ? File.ReadAllBytes(dataFile) : null;
+            configDirExisted = Directory.Exists(ConfigDir);
+            Directory.CreateDirectory(ConfigDir);
+            foreach (RegistryHive hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+            {
+                using (RegistryKey key = OpenBaseKey(hive).OpenSubKey(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT))
+                {
+                    savedSettings[hive] = key?.GetValueNames().ToDictionary(name => name, name => key.GetValue(name));
+                }
+            }
+            UpdateManagerPersistent.Instance = NewPersistentData();
+            File.Delete(dataFile);
+        }
+
+        public virtual void Dispose()
+        {
+            ConfigDirWatcher.StopWatchingForUnitTestsOnly();
+            if (UpdateManager.IsCyclicTimerActive)
+            {
+                UpdateManager.ToggleCyclicTimer();
+            }
+            UpdateManager.CleanProductsToBeChecked();
+            Environment.SetEnvironmentVariable(ServerUrlVariable, savedServerUrl);
+            foreach (KeyValuePair<RegistryHive, Dictionary<string, object>> saved in savedSettings)
+            {
+                using (RegistryKey baseKey = OpenBaseKey(saved.Key))
+                {
+                    baseKey.DeleteSubKeyTree(VendorKey, false);
+                    if (saved.Value != null)
+                    {
+                        using (RegistryKey key = baseKey.CreateSubKey(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT))
+                        {
+                            foreach (KeyValuePair<string, object> value in saved.Value)
+                            {
+                                key.SetValue(value.Key, value.Value);
+                            }
+                        }
+                    }
+                }
+            }
+            if (configDirExisted)
+            {
+                Array.ForEach(Directory.GetFiles(ConfigDir), File.Delete);
+            }
+            else
+            {
+                Directory.Delete(ConfigDir, true);
+            }
+            Directory.Delete(TempDir, true);
+            if (savedData != null)
+            {
+                File.WriteAllBytes(dataFile, savedData);
+                UpdateManagerPersistent.Load();
+            }
+            else
+            {
+                File.Delete(dataFile);
+                UpdateManagerPersistent.Instance = NewPersistentData();
+            }
+        }
+
+        private static UpdateManagerPersistent NewPersistentData()
+        {
+            return (UpdateManagerPersistent)Activator.CreateInstance(typeof(UpdateManagerPersistent), true);
+        }
+
+        protected static RegistryKey OpenBaseKey(RegistryHive hive)
+        {
+            return RegistryKey.OpenBaseKey(hive, RegistryView.Registry32);
+        }
+
+        /// <summary>
+        /// Writes a description file as a product's installation does.
+        /// </summary>
+        protected static string WriteDescription(string folder, Guid code, string version, string displayName = "Product")
+        {
+            string path = Path.Combine(folder, code.ToString("B") + "-" + version.Replace('\\', '_') + ".xml");
+            File.WriteAllText(path, string.Format("<?xml version=\"1.0\"?>\n<Application ProductCode=\"{0}\" Version=\"{1}\" DisplayName=\"{2}\" />\n", code.ToString("B"), version, displayName));
+            return path;
+        }
+
+        /// <summary>
+        /// One catalog entry of the update-server stand-in.
+        /// </summary>
+        protected static string Entry(string id, Guid code, string version, string severity = "Normal", string date = "2026-01-01", string more = "")
+        {
+            return string.Format("<Update Id=\"{0}\" Title=\"Title {0}\" ProductCode=\"{1}\" ProductVersion=\"{2}\" Severity=\"{3}\" AvailabilityDate=\"{4}\" DownloadAddress=\"https://updates.invalid/{0}.exe\" DownloadSize=\"100\" UpdateType=\"Patch\" {5}/>", id, code.ToString("B"), version, severity, date, more);
+        }
+
+        /// <summary>
+        /// Writes the catalog into the test's folder and points the update-server stand-in at it.
+        /// </summary>
+        protected string WriteCatalog(params string[] entries)
+        {
+            string path = Path.Combine(TempDir, "catalog.xml");
+            File.WriteAllText(path, "<Updates>" + string.Concat(entries) + "</Updates>");
+            Environment.SetEnvironmentVariable(ServerUrlVariable, new Uri(path).AbsoluteUri);
+            return path;
+        }
+
+        /// <summary>
+        /// Starts a check for updates and waits until it has stopped.
+        /// </summary>
+        protected static bool RunCheck()
+        {
+            using (ManualResetEventSlim stopped = new ManualResetEventSlim())
+            {
+                EventHandler<StartOrStopCheckForUpdatesEventArgs> handler = (sender, e) =>
+                {
+                    if (e.WasStopped)
+                    {
+                        stopped.Set();
+                    }
+                };
+                UpdateManager.StartOrStopCheckForUpdates += handler;
+                try
+                {
+                    return UpdateManager.StartNewCheckForUpdates() && stopped.Wait(TimeSpan.FromSeconds(30));
+                }
+                finally
+                {
+                    UpdateManager.StartOrStopCheckForUpdates -= handler;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, at most 10 seconds.
+        /// </summary>
+        protected static bool WaitFor(Func<bool> condition)
+        {
+            return SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10));
+        }
+    }
+}
