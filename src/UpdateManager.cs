@@ -321,17 +321,21 @@ namespace JaldeMex.SoftwareUpdate
                     // cycleStartTime becomes the value stored as the last-inform time and as the
                     // failure increase time in FinalizeCyclicCheckForUpdates.
                     cycleStartTime = DateTime.Now;
-                    if (UpdateManager.StartNewCheckForUpdates())
+                    lock (isCheckForUpdatesOngoingLock)
                     {
-                        // Set only after RunWorkerAsync was called. The worker's completion
-                        // handler reads it, so the completed check is treated as a cyclic one.
-                        flagCheckForUpdateAfterDownloads = true;
-                        doCollectStatistic = false;
-                        // called later, when the background worker has finished
-                    }
-                    else
-                    {
-                        Log.Error(StringTable.LoadString50());
+                        if (UpdateManager.StartNewCheckForUpdates())
+                        {
+                            // Set only after RunWorkerAsync was called. The worker's completion
+                            // handler reads it, so the completed check is treated as a cyclic one;
+                            // it takes the same lock, so it cannot run before the flag is set.
+                            flagCheckForUpdateAfterDownloads = true;
+                            doCollectStatistic = false;
+                            // called later, when the background worker has finished
+                        }
+                        else
+                        {
+                            Log.Error(StringTable.LoadString50());
+                        }
                     }
                 }
                 else
