@@ -16,27 +16,41 @@ namespace JaldeMex.SoftwareUpdate.Tests
     /// </summary>
     public abstract class LibraryTest : IDisposable
     {
-        protected const string VendorKey = @"SOFTWARE\JaldeMex";
+        private const string VendorKey = @"SOFTWARE\JaldeMex";
+
+        /// <summary>
+        /// Key under which the tests write the values that an installation would write.
+        /// </summary>
+        protected const string TestKey = VendorKey + @"\SoftwareUpdateTests";
         private const string ServerUrlVariable = "SESU_SERVER_URL";
 
         protected readonly string TempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sesu-test-" + Guid.NewGuid().ToString("N"))).FullName;
         protected readonly string ConfigDir = Path.GetFullPath(ConfigFilesReader.SesuConfigDirectoryPath);
         private readonly string dataFile = Path.Combine(UpdateManagerPersistent.XmlFileDirectory, UpdateManagerPersistent.CompressedFileName);
         private readonly byte[] savedData;
-        private readonly bool configDirExisted;
+        private readonly string createdDataDir = FirstMissingFolder(UpdateManagerPersistent.XmlFileDirectory);
+        private readonly string[] configFiles;
         private readonly string savedServerUrl = Environment.GetEnvironmentVariable(ServerUrlVariable);
         private readonly Dictionary<RegistryHive, Dictionary<string, object>> savedSettings = new Dictionary<RegistryHive, Dictionary<string, object>>();
+        private readonly List<RegistryHive> vendorKeyMissing = new List<RegistryHive>();
 
         protected LibraryTest()
         {
             savedData = File.Exists(dataFile) ? File.ReadAllBytes(dataFile) : null;
-            configDirExisted = Directory.Exists(ConfigDir);
+            configFiles = Directory.Exists(ConfigDir) ? Directory.GetFiles(ConfigDir) : null;
             Directory.CreateDirectory(ConfigDir);
             foreach (RegistryHive hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
             {
                 using (RegistryKey key = OpenBaseKey(hive).OpenSubKey(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT))
                 {
                     savedSettings[hive] = key?.GetValueNames().ToDictionary(name => name, name => key.GetValue(name));
+                }
+                using (RegistryKey key = OpenBaseKey(hive).OpenSubKey(VendorKey))
+                {
+                    if (key == null)
+                    {
+                        vendorKeyMissing.Add(hive);
+                    }
                 }
             }
             UpdateManagerPersistent.Instance = NewPersistentData();
@@ -46,6 +60,8 @@ namespace JaldeMex.SoftwareUpdate.Tests
         public virtual void Dispose()
         {
             ConfigDirWatcher.StopWatchingForUnitTestsOnly();
+            UpdateManager.MainWindow = null;
+            UpdateManager.ResetDownloadSettings();
             if (UpdateManager.IsCyclicTimerActive)
             {
                 UpdateManager.ToggleCyclicTimer();
@@ -56,22 +72,28 @@ namespace JaldeMex.SoftwareUpdate.Tests
             {
                 using (RegistryKey baseKey = OpenBaseKey(saved.Key))
                 {
-                    baseKey.DeleteSubKeyTree(VendorKey, false);
-                    if (saved.Value != null)
+                    baseKey.DeleteSubKeyTree(vendorKeyMissing.Contains(saved.Key) ? VendorKey : TestKey, false);
+                    if (saved.Value == null)
                     {
-                        using (RegistryKey key = baseKey.CreateSubKey(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT))
+                        baseKey.DeleteSubKeyTree(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT, false);
+                        continue;
+                    }
+                    using (RegistryKey key = baseKey.CreateSubKey(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT))
+                    {
+                        foreach (string name in key.GetValueNames().Except(saved.Value.Keys))
                         {
-                            foreach (KeyValuePair<string, object> value in saved.Value)
-                            {
-                                key.SetValue(value.Key, value.Value);
-                            }
+                            key.DeleteValue(name);
+                        }
+                        foreach (KeyValuePair<string, object> value in saved.Value)
+                        {
+                            key.SetValue(value.Key, value.Value);
                         }
                     }
                 }
             }
-            if (configDirExisted)
+            if (configFiles != null)
             {
-                Array.ForEach(Directory.GetFiles(ConfigDir), File.Delete);
+                Array.ForEach(Directory.GetFiles(ConfigDir).Except(configFiles).ToArray(), File.Delete);
             }
             else
             {
@@ -88,9 +110,23 @@ namespace JaldeMex.SoftwareUpdate.Tests
                 File.Delete(dataFile);
                 UpdateManagerPersistent.Instance = NewPersistentData();
             }
+            if (createdDataDir != null && Directory.Exists(createdDataDir))
+            {
+                Directory.Delete(createdDataDir, true);
+            }
         }
 
-        private static UpdateManagerPersistent NewPersistentData()
+        private static string FirstMissingFolder(string folder)
+        {
+            string missing = null;
+            for (; folder != null && !Directory.Exists(folder); folder = Path.GetDirectoryName(folder))
+            {
+                missing = folder;
+            }
+            return missing;
+        }
+
+        protected static UpdateManagerPersistent NewPersistentData()
         {
             return (UpdateManagerPersistent)Activator.CreateInstance(typeof(UpdateManagerPersistent), true);
         }
@@ -125,19 +161,26 @@ namespace JaldeMex.SoftwareUpdate.Tests
         {
             string path = Path.Combine(TempDir, "catalog.xml");
             File.WriteAllText(path, "<Updates>" + string.Concat(entries) + "</Updates>");
-            Environment.SetEnvironmentVariable(ServerUrlVariable, new Uri(path).AbsoluteUri);
+            SetServerUrl(new Uri(path).AbsoluteUri);
             return path;
         }
 
+        protected static void SetServerUrl(string url)
+        {
+            Environment.SetEnvironmentVariable(ServerUrlVariable, url);
+        }
+
         /// <summary>
-        /// Starts a check for updates and waits until it has stopped.
+        /// Starts a check for updates and waits until it has reported its start and its stop.
         /// </summary>
         protected static bool RunCheck()
         {
+            bool started = false;
             using (ManualResetEventSlim stopped = new ManualResetEventSlim())
             {
                 EventHandler<StartOrStopCheckForUpdatesEventArgs> handler = (sender, e) =>
                 {
+                    started |= e.WasStarted;
                     if (e.WasStopped)
                     {
                         stopped.Set();
@@ -146,7 +189,7 @@ namespace JaldeMex.SoftwareUpdate.Tests
                 UpdateManager.StartOrStopCheckForUpdates += handler;
                 try
                 {
-                    return UpdateManager.StartNewCheckForUpdates() && stopped.Wait(TimeSpan.FromSeconds(30));
+                    return UpdateManager.StartNewCheckForUpdates() && stopped.Wait(TimeSpan.FromSeconds(30)) && started;
                 }
                 finally
                 {
