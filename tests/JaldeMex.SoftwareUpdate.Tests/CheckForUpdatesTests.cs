@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using JaldeMex.SesuBrick.DAD;
-using Microsoft.Win32;
 using Xunit;
 
 namespace JaldeMex.SoftwareUpdate.Tests
@@ -35,11 +34,11 @@ namespace JaldeMex.SoftwareUpdate.Tests
             Assert.True(UpdateManager.LastSuccessfulCheckForUpdatesEndTime >= start);
         }
 
-        private static Guid AddProduct(string version = "1.0")
+        private static Guid AddProduct()
         {
             Guid code = Guid.NewGuid();
             UpdateManager.CleanProductsToBeChecked();
-            UpdateManager.AddProductToBeChecked(new ProductDescription { Code = code, Version = version, DisplayName = "Product" });
+            UpdateManager.AddProductToBeChecked(new ProductDescription { Code = code, Version = "1.0", DisplayName = "Product" });
             return code;
         }
 
@@ -47,7 +46,7 @@ namespace JaldeMex.SoftwareUpdate.Tests
         public void FailedChecksReportTheirErrorAndKeepTheEarlierUpdates()
         {
             Guid code = AddProduct();
-            string catalog = WriteCatalog(Entry("kept", code, "1.0"));
+            WriteCatalog(Entry("kept", code, "1.0"));
             Assert.True(RunCheck());
             DateTime lastSuccess = UpdateManager.LastSuccessfulCheckForUpdatesEndTime;
 
