@@ -39,20 +39,7 @@ namespace JaldeMex.SoftwareUpdate
             string valueName;
             if (TrySplitRegistryPath(version, out hive, out keyPath, out valueName))
             {
-                try
-                {
-                    using (RegistryKey baseKey32 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32))
-                    {
-                        using (RegistryKey baseKey32subKey = baseKey32.OpenSubKey(keyPath, false))
-                        {
-                            value = baseKey32subKey?.GetValue(valueName)?.ToString();
-                        }
-                    }
-                }
-                catch (Exception exception)
-                {
-                    Log.Error(exception, "Error reading product version from registry: " + version);
-                }
+                value = ReadRegistryValue(hive, keyPath, valueName)?.ToString();
                 if (value == null)
                 {
                     Log.Warning("Product version not found in registry: " + version);
@@ -109,20 +96,28 @@ namespace JaldeMex.SoftwareUpdate
         /// </summary>
         internal static object ReadSettingFromRegistry(string name, RegistryHive hive = RegistryHive.LocalMachine)
         {
+            return ReadRegistryValue(hive, Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT, name);
+        }
+
+        /// <summary>
+        /// Reads a value of a key of the hive (32-bit view); <c>null</c> when it is missing or cannot be read.
+        /// </summary>
+        private static object ReadRegistryValue(RegistryHive hive, string keyPath, string valueName)
+        {
             object value = null;
             try
             {
                 using (RegistryKey baseKey32 = RegistryKey.OpenBaseKey(hive, RegistryView.Registry32))
                 {
-                    using (RegistryKey baseKey32subKey = baseKey32.OpenSubKey(Constants.SOFTWAREUPDATE_CONFIG_REG_ROOT, false))
+                    using (RegistryKey baseKey32subKey = baseKey32.OpenSubKey(keyPath, false))
                     {
-                        value = baseKey32subKey?.GetValue(name);
+                        value = baseKey32subKey?.GetValue(valueName);
                     }
                 }
             }
             catch (Exception exception)
             {
-                Log.Error(exception, "Error reading registry setting " + name);
+                Log.Error(exception, "Error reading registry value " + keyPath + "\\" + valueName);
             }
             return value;
         }
