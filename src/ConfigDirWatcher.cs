@@ -24,6 +24,8 @@ namespace JaldeMex.SoftwareUpdate
 
         private static bool _waiterThreadStarted;
 
+        private static readonly object _waiterThreadLock = new object();
+
         private static List<FileSystemWatcher> _watchers;
 
         private static BackgroundWorker _watcherWaiter;
@@ -135,7 +137,7 @@ namespace JaldeMex.SoftwareUpdate
         private static void FileSystemWatcherRenamed(object sender, RenamedEventArgs e)
         {
             WatcherChangeTypes typeOfChange = e.ChangeType;
-            Log.Information(string.Format("FileSystemWatcher detected: Rename from {0} to {1}: {2}", e.OldFullPath, typeOfChange.ToString(), e.FullPath));
+            Log.Information(string.Format("FileSystemWatcher detected: {1}: Rename from {0} to {2}", e.OldFullPath, typeOfChange.ToString(), e.FullPath));
 
             StartWaiterThread();
         }
@@ -146,22 +148,25 @@ namespace JaldeMex.SoftwareUpdate
         /// </summary>
         private static void StartWaiterThread()
         {
-            // The flag is read and set without a lock, so two events on different threads can each
-            // start a worker.
-            if (WaiterThreadStarted)
+            // The flag is read and set under a lock, so two events on different threads cannot
+            // each start a worker.
+            lock (_waiterThreadLock)
             {
-                Log.Information("WaiterThread was already started.");
-            }
-            else
-            {
-                SetWaiterThreadStartedFlag(true);
+                if (WaiterThreadStarted)
+                {
+                    Log.Information("WaiterThread was already started.");
+                }
+                else
+                {
+                    SetWaiterThreadStartedFlag(true);
 
-                Log.Information("Start WaiterThread in order to read new config and update.");
+                    Log.Information("Start WaiterThread in order to read new config and update.");
 
-                // BackgroundWorker
-                _watcherWaiter = new BackgroundWorker();
-                _watcherWaiter.DoWork += WatcherWaiterDoWork;
-                _watcherWaiter.RunWorkerAsync();
+                    // BackgroundWorker
+                    _watcherWaiter = new BackgroundWorker();
+                    _watcherWaiter.DoWork += WatcherWaiterDoWork;
+                    _watcherWaiter.RunWorkerAsync();
+                }
             }
         }
 

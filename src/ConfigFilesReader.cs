@@ -227,11 +227,11 @@ namespace JaldeMex.SoftwareUpdate
             {
                 using (var reader = XmlReader.Create(fullPathAndFileName, xmlReaderSettings))
                 {
-                    // The result is taken from the last element in the file; every element
-                    // replaces prod, even one that is not the application element.
+                    // The result is taken from the last application element in the file; other
+                    // elements, such as its children, leave prod as it is.
                     while (reader.Read())
                     {
-                        if (XmlNodeType.Element == reader.NodeType)
+                        if (XmlNodeType.Element == reader.NodeType && reader.Name.Equals(Constants.XML_APPLICATION, StringComparison.InvariantCultureIgnoreCase))
                         {
                             prod = GetProductDescription(reader);
                         }

@@ -68,8 +68,7 @@ namespace JaldeMex.SoftwareUpdate
 
         /// <summary>
         /// Cleared and filled by the background worker on every check. AvailableUpdates and
-        /// HiddenUpdates wrap this list only until the first PrepareFetchedUpdatesForUse; after
-        /// that they are separate lists.
+        /// HiddenUpdates are separate lists, built from it by PrepareFetchedUpdatesForUse.
         /// </summary>
         private static readonly List<ISesuUpdate> fetchedUpdates;
         private static readonly SesuConnect sesuConnect;
@@ -109,10 +108,10 @@ namespace JaldeMex.SoftwareUpdate
             {
                 // fetchedUpdates list is used in PrepareFetchedUpdatesForUse to prepare availableUpdates and hiddenUpdates that are used to display ISM and update History
                 fetchedUpdates = new List<ISesuUpdate>();
-                // At first both properties wrap the same empty list. This way callers see empty
-                // collections, never null, before the first successful check.
-                AvailableUpdates = new ReadOnlyCollection<ISesuUpdate>(fetchedUpdates);
-                HiddenUpdates = new ReadOnlyCollection<ISesuUpdate>(fetchedUpdates);
+                // At first both properties wrap an empty list of their own. This way callers see
+                // empty collections, never null, before the first successful check.
+                AvailableUpdates = new ReadOnlyCollection<ISesuUpdate>(new List<ISesuUpdate>());
+                HiddenUpdates = new ReadOnlyCollection<ISesuUpdate>(new List<ISesuUpdate>());
 
                 // Must come before any check reads UpdateManagerPersistent: last check times, the
                 // failure counter and hidden updates.
@@ -865,7 +864,7 @@ namespace JaldeMex.SoftwareUpdate
         /// Gets called, when the check for updates process in the background is completed.
         /// </summary>
         /// <param name="sender">Not used</param>
-        /// <param name="e">Not used</param>
+        /// <param name="e">Its Error is an exception that DoWork did not catch</param>
         private static void bgWorkerCheckForUpdates_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The ongoing flag is cleared, the stop event is raised and the cyclic completion
@@ -874,6 +873,13 @@ namespace JaldeMex.SoftwareUpdate
             lock (isCheckForUpdatesOngoingLock)
             {   // must be done synchronously, otherwise access to availableUpdates after this could be wrong
                 isCheckForUpdatesOngoing = false;
+                // An exception that DoWork did not catch itself ends the check as failed.
+                if (e.Error != null)
+                {
+                    Log.Error(e.Error, StringTable.LoadString78());
+                    LastCheckForUpdatesResult = CheckForUpdatesResult.UnexpectedError;
+                    SetLastCheckForUpdatesError(StringTable.LoadString80() + e.Error.Message);
+                }
                 if (StartOrStopCheckForUpdates != null)
                 {
                     Log.Information(StringTable.LoadString105() + StartOrStopCheckForUpdates.GetInvocationList().Length.ToString());
@@ -903,19 +909,23 @@ namespace JaldeMex.SoftwareUpdate
             // with a version found in the registry.
             List<ProductDescription> checkedUnmanagedProducts = new List<ProductDescription>();
             // Check CheckedProducts validity: Remove unmanaged products and all products with version Not Found in Environment
-            foreach (ProductDescription product in CheckedProducts)
+            // The lock keeps AddProductToBeChecked from changing the live list while it is enumerated.
+            lock (configuredProductsLock)
             {
-                if (UpdateManagerPersistent.IsProductVersionUnmanaged(product))
+                foreach (ProductDescription product in CheckedProducts)
                 {
-                    Log.Information(StringTable.LoadString73(), product.DisplayName, product.Version);
-                }
-                else if (product.VersionNotFoundInRegistry)
-                {
-                    Log.Information(StringTable.LoadString74(), product.DisplayName, product.Version);
-                }
-                else
-                {
-                    checkedUnmanagedProducts.Add(product);
+                    if (UpdateManagerPersistent.IsProductVersionUnmanaged(product))
+                    {
+                        Log.Information(StringTable.LoadString73(), product.DisplayName, product.Version);
+                    }
+                    else if (product.VersionNotFoundInRegistry)
+                    {
+                        Log.Information(StringTable.LoadString74(), product.DisplayName, product.Version);
+                    }
+                    else
+                    {
+                        checkedUnmanagedProducts.Add(product);
+                    }
                 }
             }
 
@@ -925,8 +935,8 @@ namespace JaldeMex.SoftwareUpdate
                 int numberOfCheckedProducts = checkedUnmanagedProducts.Count;
 
                 // Both the clearing and the refill happen on the worker thread. Readers of
-                // AvailableUpdates see no partial state once PrepareFetchedUpdatesForUse has
-                // replaced the collections.
+                // AvailableUpdates see no partial state: PrepareFetchedUpdatesForUse replaces the
+                // collections afterwards.
                 fetchedUpdates.Clear();
 
                 // The result is assumed to be success first. CheckForUpdates overwrites it on a

@@ -699,9 +699,6 @@ namespace JaldeMex.SoftwareUpdate
 
         public static UpdateHistory GetHistoryById(string id)
         {
-            // The state is reloaded from disk before each lookup, which replaces Instance and
-            // discards changes not yet saved.
-            Load();
             return Instance.UpdateHistoriesPersistent.Find(entry => entry.Id == id);
         }
 

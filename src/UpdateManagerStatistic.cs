@@ -78,14 +78,14 @@ namespace JaldeMex.SoftwareUpdate {
 
                 int numChecksTotal = GetNumCyclicChecksTotal();
                 int numChecksFailed = GetNumCyclicChecksFailed();
-                // The server addresses handed to listeners come from GetHiddenUpdateIds.
-                List<string> serverUrls = UpdateManagerPersistent.GetHiddenUpdateIds();
+                // Listeners get the ids of the updates that the user hid.
+                List<string> hiddenUpdateIds = UpdateManagerPersistent.GetHiddenUpdateIds();
 
                 Serilog.Log.Information("GetInternetCheckStatistic: numChecks: {numChecksTotal} , numFailures:  {numChecksFailed}", numChecksTotal, numChecksFailed);
 
                 // Sender is null because the event is static. If a handler throws, ResetStatistics
                 // is skipped and the same counts are offered again on the next call.
-                StatisticReadyToUpload(null, new StatisticReadyToUploadEventArgs(numChecksTotal, numChecksFailed, serverUrls));
+                StatisticReadyToUpload(null, new StatisticReadyToUploadEventArgs(numChecksTotal, numChecksFailed, hiddenUpdateIds));
                 // Resetting stamps the current time, so the next cycle starts now rather than at
                 // the previous boundary; a late call shifts every later upload.
                 ResetStatistics();

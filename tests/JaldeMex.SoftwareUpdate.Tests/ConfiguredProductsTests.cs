@@ -47,6 +47,8 @@ namespace JaldeMex.SoftwareUpdate.Tests
             Guid incomplete = Guid.NewGuid();
             Guid fromRegistry = Guid.NewGuid();
             Guid notInRegistry = Guid.NewGuid();
+            Guid nested = Guid.NewGuid();
+            File.WriteAllText(Path.Combine(ConfigDir, "nested.xml"), "<Application ProductCode=\"" + nested.ToString("B") + "\" Version=\"1.0\"><Note /></Application>");
             File.WriteAllText(Path.Combine(ConfigDir, "incomplete.xml"), "<Application ProductCode=\"" + incomplete.ToString("B") + "\" DisplayName=\"No version\" />");
             File.WriteAllText(Path.Combine(ConfigDir, "bad-code.xml"), "<Application ProductCode=\"not a guid\" Version=\"1.0\" />");
             File.WriteAllText(Path.Combine(ConfigDir, "broken.xml"), "<Application ProductCode=");
@@ -59,12 +61,12 @@ namespace JaldeMex.SoftwareUpdate.Tests
 
             UpdateManager.UseConfiguredProducts();
 
-            Assert.Equal(new[] { fromRegistry, notInRegistry }.OrderBy(code => code), CheckedCodes().OrderBy(code => code));
+            Assert.Equal(new[] { fromRegistry, notInRegistry, nested }.OrderBy(code => code), CheckedCodes().OrderBy(code => code));
             ProductDescription registryVersioned = UpdateManager.CheckedProducts.Single(product => product.Code == fromRegistry);
             Assert.Equal("3.1.4", registryVersioned.Version);
             Assert.False(registryVersioned.VersionNotFoundInRegistry);
             Assert.True(UpdateManager.CheckedProducts.Single(product => product.Code == notInRegistry).VersionNotFoundInRegistry);
-            Assert.Equal(1, UpdateManager.NumberOfCheckedProducts);
+            Assert.Equal(2, UpdateManager.NumberOfCheckedProducts);
         }
 
         [Fact]

@@ -90,6 +90,7 @@ namespace JaldeMex.SoftwareUpdate.Tests
 
             UpdateManagerPersistent.IncreaseImplicitDownloadErrors(update, out level1, out level2);
             Assert.False(level1);
+            Assert.Equal(1, UpdateManagerPersistent.GetHistoryById(update.Id).NumberImplicitDownloadErrors);
             UpdateManagerPersistent.IncreaseImplicitDownloadErrors(update, out level1, out level2);
             Assert.True(level1);
             Assert.False(level2);
