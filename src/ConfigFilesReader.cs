@@ -257,8 +257,8 @@ namespace JaldeMex.SoftwareUpdate
         }
 
         /// <summary>
-        /// For an element not named as the application element, this returns an empty description,
-        /// which is then dropped through IsInvalid.
+        /// For an element not named as the application element, this returns an empty description;
+        /// the file reader passes it only application elements.
         /// </summary>
         private static ProductDescription GetProductDescription(XmlReader xmlReader)
         {
